@@ -241,7 +241,7 @@ namespace Client.Views
                 // complete; any exception yields false.
                 FileService fileService = new FileService();
                 //inizio dello scaricamento
-                if (await fileService.Download("https://courses.example/PRODNEW/" + language.link, progressDownload))
+                if (await fileService.Download(RestService.baseUrl + "PRODNEW/" + language.link, progressDownload))
                 {
                     //esecuzione dell inflaggio del file zip
                     fileService.ExtractZipFile(null, outputPath);

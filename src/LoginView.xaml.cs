@@ -5,6 +5,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Client.Model;
 using Client.Services;
+using Client.ViewModel;
 using Xamarin.Essentials;
 using System.Web;
 

@@ -1,0 +1,22 @@
+// Stand-in for Xamarin.Essentials.SecureStorage: the values are kept in DEVICE_DIR/securestorage.json
+// (a device keeps them in its key store).
+using System.Threading.Tasks;
+
+namespace Xamarin.Essentials
+{
+    public static class SecureStorage
+    {
+        const string File = "securestorage.json";
+
+        public static Task<string> GetAsync(string key) =>
+            Task.FromResult(DeviceStore.Load(File).TryGetValue(key, out string value) ? value : null);
+
+        public static Task SetAsync(string key, string value)
+        {
+            var values = DeviceStore.Load(File);
+            values[key] = value;
+            DeviceStore.Save(File, values);
+            return Task.CompletedTask;
+        }
+    }
+}

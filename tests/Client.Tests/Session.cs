@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.AspNetCore.Builder;
+using Phone;
+using Server;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xunit;
+
+namespace Client.Tests
+{
+    [CollectionDefinition("App", DisableParallelization = true)]
+    public class AppCollection
+    {
+    }
+
+    /// <summary>
+    /// One test's world: a fresh DEVICE_DIR, the server stand-in in-process on a copy of its data,
+    /// and the app started through the Phone's start path.
+    /// </summary>
+    public sealed class Session : IDisposable
+    {
+        public readonly string DeviceDir = Temp();
+        public readonly string DataDir = Temp();
+        public readonly StringWriter Screen = new StringWriter();
+        public CourseServer Server;
+        public Handset Phone;
+
+        public Session()
+        {
+            Environment.SetEnvironmentVariable("DEVICE_DIR", DeviceDir);
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories)
+                .Where(f => f.StartsWith(Path.Combine(AppContext.BaseDirectory, "courses")) || f.EndsWith("data.json")))
+            {
+                string copy = Path.Combine(DataDir, Path.GetRelativePath(AppContext.BaseDirectory, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            Server = CourseServer.Create(new[] { "--urls", "http://127.0.0.1:0", "--data", DataDir });
+            Server.App.StartAsync().Wait();
+            Environment.SetEnvironmentVariable("SERVER_URL", Server.App.Urls.First());
+        }
+
+        static string Temp() => Directory.CreateTempSubdirectory("client-tests").FullName;
+
+        public Session Start(string link = null)
+        {
+            Phone?.Dispose();
+            Phone = Handset.Start(link, Screen);
+            return this;
+        }
+
+        public void StopServer() => Server.App.StopAsync().Wait();
+
+        public T On<T>(Func<T> func) => Phone.Invoke(func);
+
+        public void On(Action action) => Phone.Invoke(() => { action(); return true; });
+
+        /// <summary>
+        /// Waits, bounded, until the condition holds on the main loop, and gives back its value.
+        /// </summary>
+        public T Until<T>(Func<T> value, Func<T, bool> condition, int seconds = 15)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (true)
+            {
+                T result = On(value);
+                if (condition(result))
+                    return result;
+                Assert.True(DateTime.Now < end, "Timed out; the screen was:\n" + Screen);
+                Thread.Sleep(50);
+            }
+        }
+
+        public T Top<T>() where T : Page => Until(() => Phone.Navigation.CurrentPage as T, page => page != null);
+
+        public void Until(Func<bool> condition) => Until(condition, done => done);
+
+        public static IEnumerable<T> All<T>(Element element) =>
+            ((IElementController)element).LogicalChildren.SelectMany(child => All<T>(child))
+                .Concat(element is T found ? new[] { found } : new T[0]);
+
+        public static T Named<T>(Element element, string name) where T : Element =>
+            (T)((Element)element).FindByName(name);
+
+        public void Dispose()
+        {
+            Phone?.Dispose();
+            Server.App.StopAsync().Wait();
+            Server.App.DisposeAsync().AsTask().Wait();
+        }
+    }
+}
