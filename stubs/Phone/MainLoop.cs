@@ -59,6 +59,8 @@ namespace Phone
         /// </summary>
         public T Invoke<T>(Func<T> func)
         {
+            if (IsMainThread)
+                return func();
             var result = new TaskCompletionSource<T>();
             Post(_ =>
             {

@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Essentials.SecureStorage: the values are kept in DEVICE_DIR/securestorage.json
-// (a device keeps them in its key store).
+// (a device keeps them in its key store). Reading is asynchronous, as on a device.
 using System.Threading.Tasks;
 
 namespace Xamarin.Essentials
@@ -9,7 +9,7 @@ namespace Xamarin.Essentials
         const string File = "securestorage.json";
 
         public static Task<string> GetAsync(string key) =>
-            Task.FromResult(DeviceStore.Load(File).TryGetValue(key, out string value) ? value : null);
+            Task.Run(() => DeviceStore.Load(File).TryGetValue(key, out string value) ? value : null);
 
         public static Task SetAsync(string key, string value)
         {

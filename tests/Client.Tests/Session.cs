@@ -39,7 +39,7 @@ namespace Client.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
-            Server = CourseServer.Create(new[] { "--urls", "http://127.0.0.1:0", "--data", DataDir });
+            Server = CourseServer.Create(new[] { "--urls", "http://127.0.0.1:0", "--data", DataDir, "--Logging:LogLevel:Default=Warning" });
             Server.App.StartAsync().Wait();
             Environment.SetEnvironmentVariable("SERVER_URL", Server.App.Urls.First());
         }
