@@ -49,6 +49,7 @@ namespace Phone
 
             Handset handset = new Handset(output);
             Device.PlatformServices = new PlatformServices(handset.Loop);
+            Device.Info = new ScreenInfo();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResources>();
             DependencyService.Register<IFileSystem, DeviceStorage>();
@@ -69,13 +70,13 @@ namespace Phone
         void Show()
         {
             Page page = Navigation.CurrentPage;
+            var lines = new List<string> { "== " + page.GetType().Name };
+            Render(page, true, lines);
             if (page != shownPage)
             {
                 page.Layout(Screen);
                 shownPage = page;
             }
-            var lines = new List<string> { "== " + page.GetType().Name };
-            Texts(page, lines);
             string screen = string.Join(Environment.NewLine, lines);
             if (screen != shown)
             {
@@ -85,27 +86,36 @@ namespace Phone
             }
         }
 
-        static void Texts(Element element, List<string> lines)
+        /// <summary>
+        /// Gives each element its (missing) native view, as a renderer does, and reads the texts that show.
+        /// </summary>
+        static void Render(Element element, bool visible, List<string> lines)
         {
-            if (element is VisualElement visual && !visual.IsVisible)
-                return;
-            switch (element)
+            if (element is VisualElement visual)
             {
-                case Label label when !string.IsNullOrEmpty(label.Text):
-                    lines.Add(label.Text);
-                    break;
-                case Button button:
-                    lines.Add("[" + button.Text + "]");
-                    break;
-                case Picker picker:
-                    lines.Add("<" + (picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? picker.Items[picker.SelectedIndex] : "") + ">");
-                    break;
-                case Xamarin.Forms.WebView web when web.Source is UrlWebViewSource source:
-                    lines.Add("web " + source.Url);
-                    break;
+                visual.IsPlatformEnabled = true;
+                visible = visible && visual.IsVisible;
+            }
+            if (visible)
+            {
+                switch (element)
+                {
+                    case Label label when !string.IsNullOrEmpty(label.Text):
+                        lines.Add(label.Text);
+                        break;
+                    case Button button:
+                        lines.Add("[" + button.Text + "]");
+                        break;
+                    case Picker picker:
+                        lines.Add("<" + (picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? picker.Items[picker.SelectedIndex] : "") + ">");
+                        break;
+                    case Xamarin.Forms.WebView web when web.Source is UrlWebViewSource source:
+                        lines.Add("web " + source.Url);
+                        break;
+                }
             }
             foreach (Element child in ((IElementController)element).LogicalChildren)
-                Texts(child, lines);
+                Render(child, visible, lines);
         }
     }
 }

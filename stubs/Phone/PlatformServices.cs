@@ -94,6 +94,18 @@ namespace Phone
     }
 
     /// <summary>
+    /// The device's screen.
+    /// </summary>
+    class ScreenInfo : Xamarin.Forms.Internals.DeviceInfo
+    {
+        public override Size PixelScreenSize => Handset.Screen.Size;
+
+        public override Size ScaledScreenSize => Handset.Screen.Size;
+
+        public override double ScalingFactor => 1;
+    }
+
+    /// <summary>
     /// The platform's system resources (Application asks for them): none here.
     /// </summary>
     class SystemResources : ISystemResourcesProvider

@@ -6,6 +6,7 @@ using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using Phone;
 using Server;
+using Client.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
@@ -78,6 +79,57 @@ namespace Client.Tests
         public T Top<T>() where T : Page => Until(() => Phone.Navigation.CurrentPage as T, page => page != null);
 
         public void Until(Func<bool> condition) => Until(condition, done => done);
+
+        /// <summary>
+        /// Chooses the domain, types the user and password and taps the login button, as a user does.
+        /// </summary>
+        public void SignIn(int domain, string username, string password)
+        {
+            LoginView login = Top<LoginView>();
+            On(() =>
+            {
+                All<Picker>(login).Single().SelectedIndex = domain;
+                Entry[] entries = All<Entry>(login).ToArray();
+                entries[0].Text = username;
+                entries[1].Text = password;
+                All<ImageButton>(login).Single().SendClicked();
+            });
+        }
+
+        public string LoginError(LoginView login) => Until(() => Named<Label>(login, "LoginError"), label => label.IsVisible).Text;
+
+        /// <summary>
+        /// The buttons of the business lines, once loaded.
+        /// </summary>
+        public string[] Ranges()
+        {
+            BusinessLinesView page = Top<BusinessLinesView>();
+            return Until(() => All<Button>(page).Select(b => b.Text).ToArray(), texts => texts.Length > 0);
+        }
+
+        public CourseView OpenRange(string description)
+        {
+            Ranges();
+            BusinessLinesView page = Top<BusinessLinesView>();
+            On(() => All<Button>(page).Single(b => b.Text == description).SendClicked());
+            return Top<CourseView>();
+        }
+
+        public string RangeTitle()
+        {
+            CourseView page = Top<CourseView>();
+            return On(() => Named<Label>(page, "RangeTitle").Text);
+        }
+
+        /// <summary>
+        /// The titles of the course tiles that show.
+        /// </summary>
+        public string[] Tiles(CourseView page) =>
+            On(() => All<CourseBox>(page).Where(box => box.IsVisible).Select(box => Named<Label>(box, "titleLabel").Text).ToArray());
+
+        public void Tap(Element page, string name) => On(() => Named<ImageButton>(page, name).SendClicked());
+
+        public void Back() => On(() => Phone.Navigation.PopAsync());
 
         public static IEnumerable<T> All<T>(Element element) =>
             ((IElementController)element).LogicalChildren.SelectMany(child => All<T>(child))

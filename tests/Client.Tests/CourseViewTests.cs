@@ -1,0 +1,149 @@
+using System.IO;
+using System.Linq;
+using Client.Views;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Client.Tests
+{
+    [Collection("App")]
+    public class CourseViewTests
+    {
+        static string[] Items(Session session, CourseView page, string picker) =>
+            session.On(() => Session.Named<Picker>(page, picker).Items.ToArray());
+
+        static PanelView Panel(Session session, CourseView page) => session.On(() => Session.All<PanelView>(page).Single());
+
+        [Fact]
+        public void RangeShowsItsCoursesInOrderAndStoredRangesShowOffline()
+        {
+            using (Session session = new Session().Start())
+            {
+                session.SignIn(0, "mario", "mario1");
+                CourseView page = session.OpenRange("Trucks");
+                Assert.Equal("Trucks", session.RangeTitle());
+                Assert.Equal(new[] { "Road safety", "Engine basics", "Euro 6 manual", "Electric drive" }, session.Tiles(page));
+
+                // Home, with the server stopped: the business lines stored before.
+                session.StopServer();
+                session.Tap(Panel(session, page), "imgBusiness");
+                Assert.Equal(new[] { "Trucks", "Buses" }, session.Ranges());
+                Assert.Equal(2, session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count));
+            }
+        }
+
+        [Fact]
+        public void CategoryPickersNarrowTheTilesAndAllShowsThemAgain()
+        {
+            using (Session session = new Session().Start())
+            {
+                session.SignIn(0, "mario", "mario1");
+                CourseView page = session.OpenRange("Trucks");
+                Assert.Equal(new[] { "Categories", "Safety", "Engines" },
+                    session.Until(() => Session.Named<Picker>(page, "picker_cat_level_1").Items.ToArray(), items => items.Length > 0));
+
+                session.On(() => Session.Named<Picker>(page, "picker_cat_level_1").SelectedIndex = 2);
+                Assert.Equal(new[] { "Categories", "Diesel", "Electric" }, Items(session, page, "picker_cat_level_2"));
+                Assert.Equal(new[] { "Engine basics", "Euro 6 manual", "Electric drive" }, session.Tiles(page));
+
+                session.On(() => Session.Named<Picker>(page, "picker_cat_level_2").SelectedIndex = 1);
+                Assert.True(session.On(() => Session.Named<Picker>(page, "picker_cat_level_3").IsVisible));
+                Assert.Equal(new[] { "Euro 6" }, Items(session, page, "picker_cat_level_3"));
+                Assert.Equal(new[] { "Euro 6 manual" }, session.Tiles(page));
+
+                session.On(() => Session.All<Button>(page).Single(b => b.Text == "ALL").SendClicked());
+                Assert.Equal(4, session.Tiles(page).Length);
+                Assert.Equal(0, session.On(() => Session.Named<Picker>(page, "picker_cat_level_1").SelectedIndex));
+                Assert.False(session.On(() => Session.Named<Picker>(page, "picker_cat_level_2").IsVisible));
+            }
+        }
+
+        [Fact]
+        public void CategoriesOfARangeWithOneRootOrNone()
+        {
+            using (Session session = new Session().Start())
+            {
+                session.SignIn(0, "mario", "mario1");
+                CourseView page = session.OpenRange("Buses");
+                Assert.Equal(new[] { "Safety" },
+                    session.Until(() => Session.Named<Picker>(page, "picker_cat_level_1").Items.ToArray(), items => items.Length > 0));
+
+                session.StopServer();
+                session.Back();
+                page = session.OpenRange("Trucks");
+                Assert.Equal(new[] { "Categories" },
+                    session.Until(() => Session.Named<Picker>(page, "picker_cat_level_1").Items.ToArray(), items => items.Length > 0));
+                Assert.Equal(4, session.Tiles(page).Length);
+            }
+        }
+
+        [Fact]
+        public void PanelSlidesShowsTheMarketAndRefreshRebuildsThePage()
+        {
+            using (Session session = new Session().Start())
+            {
+                session.SignIn(0, "mario", "mario1");
+                CourseView page = session.OpenRange("Trucks");
+                PanelView panel = Panel(session, page);
+                Assert.Equal(new[] { "Version: 4.3", "Market: Italia" },
+                    session.On(() => new[] { Session.Named<Label>(panel, "lblVersion").Text, Session.Named<Label>(panel, "lblMarket").Text }));
+
+                double width = session.On(() => page.Width);
+                session.On(() => Session.All<ImageButton>(page).First().SendClicked());
+                session.Until(() => ((View)panel.Parent).X < width - 1 && panel.Scale == 1);
+                session.On(() => Session.All<ImageButton>(page).First().SendClicked());
+                session.Until(() => ((View)panel.Parent).X >= width);
+
+                // Info is for admins alone.
+                session.Tap(panel, "imgInfo");
+                System.Threading.Thread.Sleep(700);
+                Assert.False(session.On(() => Session.Named<Frame>(page, "popupFrame").IsVisible));
+
+                string data = Path.Combine(session.DataDir, "data.json");
+                File.WriteAllText(data, File.ReadAllText(data).Replace("\"Road safety\"", "\"Road safety 2\""));
+                int depth = session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count);
+                session.Tap(panel, "imgRefresh");
+                CourseView rebuilt = session.Until(() => session.Phone.Navigation.CurrentPage as CourseView, top => top != null && top != page);
+                Assert.Equal("Road safety 2", session.Tiles(rebuilt)[0]);
+                Assert.Equal(depth, session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count));
+
+                session.StopServer();
+                session.Tap(Panel(session, rebuilt), "imgRefresh");
+                CourseView offline = session.Until(() => session.Phone.Navigation.CurrentPage as CourseView, top => top != null && top != rebuilt);
+                Assert.Equal("Road safety 2", session.Tiles(offline)[0]);
+                Assert.Equal(depth, session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count));
+            }
+        }
+
+        [Fact]
+        public void AdminChangesMarketToTheSameRangeOrItsBusinessLines()
+        {
+            using (Session session = new Session().Start())
+            {
+                session.SignIn(0, "admin", "admin1");
+                CourseView page = session.OpenRange("Trucks");
+                Assert.Equal("admin", Preferences.Get("role", null));
+                session.Tap(Panel(session, page), "imgInfo");
+                ListView markets = session.Until(() => Session.Named<ListView>(page, "marketList"), list => list.ItemsSource != null);
+                Assert.Equal(new[] { "France", "Headquarters", "Italia" },
+                    session.On(() => markets.ItemsSource.Cast<Client.Model.Market>().Select(m => m.descrizione).ToArray()));
+                session.On(() => markets.SelectedItem = markets.ItemsSource.Cast<Client.Model.Market>().Last());
+
+                CourseView italy = session.Until(() => session.Phone.Navigation.CurrentPage as CourseView, top => top != null && top != page);
+                Assert.Equal("Market: Italia", session.On(() => Session.Named<Label>(Panel(session, italy), "lblMarket").Text));
+                Assert.Equal(3, session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count));
+
+                // France has no Buses: its business lines take the place of the old ones.
+                session.Tap(Panel(session, italy), "imgBusiness");
+                page = session.OpenRange("Buses");
+                session.Tap(Panel(session, page), "imgInfo");
+                markets = session.Until(() => Session.Named<ListView>(page, "marketList"), list => list.ItemsSource != null);
+                session.On(() => markets.SelectedItem = markets.ItemsSource.Cast<Client.Model.Market>().First());
+                Assert.Equal(new[] { "Camions" }, session.Ranges());
+                Assert.Equal(2, session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count));
+                Assert.Equal("FR", Preferences.Get("market", null));
+            }
+        }
+    }
+}
