@@ -49,6 +49,8 @@ namespace Phone
 
             Handset handset = new Handset(output);
             Device.PlatformServices = new PlatformServices(handset.Loop);
+            // A start in the same process gets a ticker on its own loop.
+            Ticker.SetDefault(null);
             Device.Info = new ScreenInfo();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResources>();

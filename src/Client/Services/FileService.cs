@@ -53,6 +53,7 @@ namespace Client.Services
                 // and the file size grows while the timer samples it.
                 using (var response = await RestService.getHttpClient(uri, true).GetAsync(uri, HttpCompletionOption.ResponseHeadersRead))
                 {
+                    response.EnsureSuccessStatusCode();
                     using (var streamToReadFrom = await response.Content.ReadAsStreamAsync())
                     {
                         using (var streamToWriteTo = File.Open(archivePath, FileMode.Create))
