@@ -194,6 +194,7 @@ namespace Client.Tests
                 Tap(session, electric);
                 Assert.Equal("download", Icon(session, electric, "imgBtnDld"));
                 Assert.Empty(Directory.GetFileSystemEntries(Storage(session, "")));
+                Assert.Null(RealmService.getVersion("de"));
 
                 session.On(() => Session.Named<Picker>(electric, "selection").SelectedIndex = 0);
                 Tap(session, electric);
