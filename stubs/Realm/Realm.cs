@@ -1,5 +1,5 @@
 // Replacement for the Realm database (not served here): the objects are kept as JSON in
-// DEVICE_DIR/default.realm, read by GetInstance and written at the end of each Write, so a second
+// DEVICE_DIR/default.realm (DEVICE_DIR set by the Phone), read by GetInstance and written at the end of each Write, so a second
 // start finds them. An object's related objects are kept inside it.
 using System;
 using System.Collections;
@@ -35,8 +35,7 @@ namespace Realms
 
         public static Realm GetInstance()
         {
-            string folder = Environment.GetEnvironmentVariable("DEVICE_DIR") ??
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Client");
+            string folder = Environment.GetEnvironmentVariable("DEVICE_DIR");
             Directory.CreateDirectory(folder);
             return new Realm(Path.Combine(folder, "default.realm"));
         }

@@ -1,5 +1,5 @@
-// Stand-in for the device's app storage behind Xamarin.Essentials: the folder DEVICE_DIR plays it,
-// and each store is a JSON file there, so a second start of the app finds what the first one kept.
+// Stand-in for the device's app storage behind Xamarin.Essentials: the folder DEVICE_DIR (set by the
+// Phone) plays it, and each store is a JSON file there, so a second start finds what the first one kept.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,9 +9,7 @@ namespace Xamarin.Essentials
 {
     static class DeviceStore
     {
-        public static string Directory =>
-            Environment.GetEnvironmentVariable("DEVICE_DIR") ??
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Client");
+        public static string Directory => Environment.GetEnvironmentVariable("DEVICE_DIR");
 
         public static Dictionary<string, string> Load(string name)
         {
