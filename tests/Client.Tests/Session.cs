@@ -33,8 +33,8 @@ namespace Client.Tests
         public Session()
         {
             Environment.SetEnvironmentVariable("DEVICE_DIR", DeviceDir);
-            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories)
-                .Where(f => f.StartsWith(Path.Combine(AppContext.BaseDirectory, "courses")) || f.EndsWith("data.json")))
+            foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "courses"), "*", SearchOption.AllDirectories)
+                .Append(Path.Combine(AppContext.BaseDirectory, "data.json")))
             {
                 string copy = Path.Combine(DataDir, Path.GetRelativePath(AppContext.BaseDirectory, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));

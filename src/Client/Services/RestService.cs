@@ -40,9 +40,9 @@ namespace Client.Services
             return client;
         }
 
-        public static async Task<bool> isOnline()
+        public static Task<bool> isOnline()
         {
-            return await Send(HttpMethod.Get, "api/ping", null, response => Task.FromResult(response.IsSuccessStatusCode));
+            return Send(HttpMethod.Get, "api/ping", null, response => Task.FromResult(response.IsSuccessStatusCode));
         }
 
         public static Task<AutenticateResponse> Authenticate(AuthenticateRequest request)
