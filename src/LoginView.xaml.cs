@@ -138,6 +138,7 @@ namespace Client.Views {
                             Preferences.Set("role", internalResponse.data.market == "ATQnRY" ? "admin" : "user");
 						    Preferences.Set("name", internalResponse.data.name);
 						    Preferences.Set("surname", internalResponse.data.surname);
+						    RealmService.setMarkets(await RestService.GetMarkets());
 						    if (market!=null && market!="")
 						    {
 									Preferences.Set("market", RealmService.getMarket(market).code);

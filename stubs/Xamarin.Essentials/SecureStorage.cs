@@ -8,8 +8,12 @@ namespace Xamarin.Essentials
     {
         const string File = "securestorage.json";
 
-        public static Task<string> GetAsync(string key) =>
-            Task.Run(() => DeviceStore.Load(File).TryGetValue(key, out string value) ? value : null);
+        public static async Task<string> GetAsync(string key)
+        {
+            // The answer comes after the work that asked for it, on the same thread when that has a loop.
+            await Task.Yield();
+            return DeviceStore.Load(File).TryGetValue(key, out string value) ? value : null;
+        }
 
         public static Task SetAsync(string key, string value)
         {

@@ -111,6 +111,13 @@ namespace Client.Tests
                 session.Start("client://open?market=FR&range=TRK");
                 Assert.Equal("Camions", session.RangeTitle());
             }
+            // The internal sign-in stores the markets too, so the link's market is found on a fresh device.
+            using (Session session = new Session().Start("client://open?market=IT&range=TRK"))
+            {
+                session.SignIn(2, "luca", "luca1");
+                Assert.Equal("Trucks", session.RangeTitle());
+                Assert.Equal("IT", Preferences.Get("market", null));
+            }
         }
     }
 }
