@@ -141,8 +141,8 @@ namespace Client.Tests
                 File.WriteAllText(data, File.ReadAllText(data).Replace(
                     "\"title\": \"Engine basics\", \"index\": \"index.html\", \"version\": 1", "\"title\": \"Engine basics\", \"index\": \"index.html\", \"version\": 2"));
 
-                session.Tap(session.On(() => Session.All<PanelView>(page).Single()), "imgRefresh");
-                CourseView rebuilt = session.Until(() => session.Phone.Navigation.CurrentPage as CourseView, top => top != null && top != page);
+                session.Tap(session.Panel(page), "imgRefresh");
+                CourseView rebuilt = session.Replaced(page);
                 CourseBox engine = Box(session, rebuilt, "C1");
                 Assert.True(session.On(() => Session.Named<ImageButton>(engine, "imgBtnUpdate").IsVisible));
 
@@ -161,7 +161,7 @@ namespace Client.Tests
                 CourseBox engine = Box(session, page, "C1"), electric = Box(session, page, "C4");
                 Tap(session, engine);
                 Tap(session, electric);
-                PanelView panel = session.On(() => Session.All<PanelView>(page).Single());
+                PanelView panel = session.Panel(page);
 
                 bool shaken = false;
                 session.On(() => engine.PropertyChanged += (sender, e) => shaken |= e.PropertyName == "TranslationX" && engine.TranslationX != 0);

@@ -13,8 +13,6 @@ namespace Client.Tests
         static string[] Items(Session session, CourseView page, string picker) =>
             session.On(() => Session.Named<Picker>(page, picker).Items.ToArray());
 
-        static PanelView Panel(Session session, CourseView page) => session.On(() => Session.All<PanelView>(page).Single());
-
         [Fact]
         public void RangeShowsItsCoursesInOrderAndStoredRangesShowOffline()
         {
@@ -27,9 +25,9 @@ namespace Client.Tests
 
                 // Home, with the server stopped: the business lines stored before.
                 session.StopServer();
-                session.Tap(Panel(session, page), "imgBusiness");
+                session.Tap(session.Panel(page), "imgBusiness");
                 Assert.Equal(new[] { "Trucks", "Buses" }, session.Ranges());
-                Assert.Equal(2, session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count));
+                Assert.Equal(2, session.Depth());
             }
         }
 
@@ -85,7 +83,7 @@ namespace Client.Tests
             {
                 session.SignIn(0, "mario", "mario1");
                 CourseView page = session.OpenRange("Trucks");
-                PanelView panel = Panel(session, page);
+                PanelView panel = session.Panel(page);
                 Assert.Equal(new[] { "Version: 4.3", "Market: Italia" },
                     session.On(() => new[] { Session.Named<Label>(panel, "lblVersion").Text, Session.Named<Label>(panel, "lblMarket").Text }));
 
@@ -102,17 +100,17 @@ namespace Client.Tests
 
                 string data = Path.Combine(session.DataDir, "data.json");
                 File.WriteAllText(data, File.ReadAllText(data).Replace("\"Road safety\"", "\"Road safety 2\""));
-                int depth = session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count);
+                int depth = session.Depth();
                 session.Tap(panel, "imgRefresh");
-                CourseView rebuilt = session.Until(() => session.Phone.Navigation.CurrentPage as CourseView, top => top != null && top != page);
+                CourseView rebuilt = session.Replaced(page);
                 Assert.Equal("Road safety 2", session.Tiles(rebuilt)[0]);
-                Assert.Equal(depth, session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count));
+                Assert.Equal(depth, session.Depth());
 
                 session.StopServer();
-                session.Tap(Panel(session, rebuilt), "imgRefresh");
-                CourseView offline = session.Until(() => session.Phone.Navigation.CurrentPage as CourseView, top => top != null && top != rebuilt);
+                session.Tap(session.Panel(rebuilt), "imgRefresh");
+                CourseView offline = session.Replaced(rebuilt);
                 Assert.Equal("Road safety 2", session.Tiles(offline)[0]);
-                Assert.Equal(depth, session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count));
+                Assert.Equal(depth, session.Depth());
             }
         }
 
@@ -124,24 +122,24 @@ namespace Client.Tests
                 session.SignIn(0, "admin", "admin1");
                 CourseView page = session.OpenRange("Trucks");
                 Assert.Equal("admin", Preferences.Get("role", null));
-                session.Tap(Panel(session, page), "imgInfo");
+                session.Tap(session.Panel(page), "imgInfo");
                 ListView markets = session.Until(() => Session.Named<ListView>(page, "marketList"), list => list.ItemsSource != null);
                 Assert.Equal(new[] { "France", "Headquarters", "Italia" },
                     session.On(() => markets.ItemsSource.Cast<Client.Model.Market>().Select(m => m.descrizione).ToArray()));
                 session.On(() => markets.SelectedItem = markets.ItemsSource.Cast<Client.Model.Market>().Last());
 
-                CourseView italy = session.Until(() => session.Phone.Navigation.CurrentPage as CourseView, top => top != null && top != page);
-                Assert.Equal("Market: Italia", session.On(() => Session.Named<Label>(Panel(session, italy), "lblMarket").Text));
-                Assert.Equal(3, session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count));
+                CourseView italy = session.Replaced(page);
+                Assert.Equal("Market: Italia", session.On(() => Session.Named<Label>(session.Panel(italy), "lblMarket").Text));
+                Assert.Equal(3, session.Depth());
 
                 // France has no Buses: its business lines take the place of the old ones.
-                session.Tap(Panel(session, italy), "imgBusiness");
+                session.Tap(session.Panel(italy), "imgBusiness");
                 page = session.OpenRange("Buses");
-                session.Tap(Panel(session, page), "imgInfo");
+                session.Tap(session.Panel(page), "imgInfo");
                 markets = session.Until(() => Session.Named<ListView>(page, "marketList"), list => list.ItemsSource != null);
                 session.On(() => markets.SelectedItem = markets.ItemsSource.Cast<Client.Model.Market>().First());
                 Assert.Equal(new[] { "Camions" }, session.Ranges());
-                Assert.Equal(2, session.On(() => session.Phone.Navigation.Navigation.NavigationStack.Count));
+                Assert.Equal(2, session.Depth());
                 Assert.Equal("FR", Preferences.Get("market", null));
             }
         }

@@ -19,7 +19,6 @@ namespace Client.Tests
                 LoginView login = session.Top<LoginView>();
                 session.SignIn(0, null, "mario1");
                 Assert.Equal("Wrong Username or Password", session.LoginError(login));
-                session.On(() => Session.Named<Label>(login, "LoginError").IsVisible = false);
                 session.SignIn(0, "mario", "wrong");
                 Assert.Equal("Wrong Username or Password", session.LoginError(login));
 
@@ -32,7 +31,6 @@ namespace Client.Tests
 
                 session.Back();
                 session.StopServer();
-                session.On(() => Session.Named<Label>(login, "LoginError").IsVisible = false);
                 session.SignIn(0, "mario", "mario1");
                 Assert.Equal("Could not reach the server, please check internet connection and proxy configuration.", session.LoginError(login));
             }
@@ -62,7 +60,6 @@ namespace Client.Tests
                 LoginView login = session.Top<LoginView>();
                 session.SignIn(2, "paolo", "paolo1");
                 Assert.StartsWith("User not allowed", session.LoginError(login));
-                session.On(() => Session.Named<Label>(login, "LoginError").IsVisible = false);
                 session.SignIn(2, "luca", "wrong");
                 Assert.Equal("Wrong Username or Password", session.LoginError(login));
 
@@ -73,7 +70,6 @@ namespace Client.Tests
 
                 session.Back();
                 session.StopServer();
-                session.On(() => Session.Named<Label>(login, "LoginError").IsVisible = false);
                 session.SignIn(2, "luca", "luca1");
                 Assert.Equal("Could not reach authentication server, check internet connection and proxy configuration.", session.LoginError(login));
             }

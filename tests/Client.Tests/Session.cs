@@ -96,7 +96,15 @@ namespace Client.Tests
             });
         }
 
-        public string LoginError(LoginView login) => Until(() => Named<Label>(login, "LoginError"), label => label.IsVisible).Text;
+        /// <summary>
+        /// The error that the login page shows, once shown; it is hidden again, so the next call waits for a new one.
+        /// </summary>
+        public string LoginError(LoginView login)
+        {
+            Label error = Until(() => Named<Label>(login, "LoginError"), label => label.IsVisible);
+            On(() => error.IsVisible = false);
+            return On(() => error.Text);
+        }
 
         /// <summary>
         /// The buttons of the business lines, once loaded.
@@ -124,6 +132,16 @@ namespace Client.Tests
         /// <summary>
         /// The titles of the course tiles that show.
         /// </summary>
+        /// <summary>
+        /// The CourseView that takes the place of page on top, once there.
+        /// </summary>
+        public CourseView Replaced(CourseView page) =>
+            Until(() => Phone.Navigation.CurrentPage as CourseView, top => top != null && top != page);
+
+        public PanelView Panel(CourseView page) => On(() => All<PanelView>(page).Single());
+
+        public int Depth() => On(() => Phone.Navigation.Navigation.NavigationStack.Count);
+
         public string[] Tiles(CourseView page) =>
             On(() => All<CourseBox>(page).Where(box => box.IsVisible).Select(box => Named<Label>(box, "titleLabel").Text).ToArray());
 
