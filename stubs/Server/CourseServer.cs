@@ -70,7 +70,7 @@ namespace Server
                 {
                     ["name"] = (string)user["name"],
                     ["surname"] = (string)user["surname"],
-                    ["market"] = new JsonObject { ["code"] = (string)market["code"], ["descrizione"] = (string)market["descrizione"] }
+                    ["market"] = Market(market)
                 });
             });
 
@@ -85,7 +85,7 @@ namespace Server
             });
 
             App.MapGet("/api/markets", () => new JsonArray(Data()["markets"].AsArray()
-                .Select(m => (JsonNode)new JsonObject { ["code"] = (string)m["code"], ["descrizione"] = (string)m["descrizione"] }).ToArray()));
+                .Select(m => (JsonNode)Market(m)).ToArray()));
 
             App.MapGet("/api/categories", (string range) =>
                 Data()["categories"][range]?.DeepClone() ?? new JsonArray());
@@ -96,17 +96,14 @@ namespace Server
                 JsonNode market = data["markets"].AsArray().FirstOrDefault(m => (string)m["code"] == (string)request["market"]);
                 if (market == null)
                     return Results.NotFound();
-                return Results.Json(new JsonObject
+                JsonObject answer = Market(market);
+                answer["ranges"] = new JsonArray(market["ranges"].AsArray().Select(r => (JsonNode)new JsonObject
                 {
-                    ["code"] = (string)market["code"],
-                    ["descrizione"] = (string)market["descrizione"],
-                    ["ranges"] = new JsonArray(market["ranges"].AsArray().Select(r => (JsonNode)new JsonObject
-                    {
-                        ["code"] = (string)r["code"],
-                        ["description"] = (string)r["description"],
-                        ["courses"] = new JsonArray(r["courses"].AsArray().Select(id => Course(data, (string)id)).ToArray())
-                    }).ToArray())
-                });
+                    ["code"] = (string)r["code"],
+                    ["description"] = (string)r["description"],
+                    ["courses"] = new JsonArray(r["courses"].AsArray().Select(id => Course(data, (string)id)).ToArray())
+                }).ToArray());
+                return Results.Json(answer);
             });
 
             App.MapPost("/api/track", (JsonObject request) =>
@@ -130,14 +127,21 @@ namespace Server
             });
         }
 
+        /// <summary>
+        /// A market as the app's Market reads it, without its ranges.
+        /// </summary>
+        static JsonObject Market(JsonNode market) =>
+            new JsonObject { ["code"] = (string)market["code"], ["descrizione"] = (string)market["descrizione"] };
+
         static JsonNode Course(JsonObject data, string id)
         {
             JsonNode course = data["courses"].AsArray().First(c => (string)c["id"] == id).DeepClone();
             course["image"] = new JsonObject { ["title"] = "data:image/png;base64," + (string)course["image"] };
             foreach (JsonNode language in course["languages"].AsArray())
             {
-                language["id"] = id + "_" + (string)language["code"];
-                language["link"] = id + "_" + (string)language["code"] + ".zip";
+                string name = id + "_" + (string)language["code"];
+                language["id"] = name;
+                language["link"] = name + ".zip";
             }
             return course;
         }
