@@ -41,7 +41,7 @@ namespace Client.Views
 
             Model.Range linked = RealmService.getRange(range);
             if (linked != null)
-                await Navigation.PushAsync(new CourseView(linked));
+                MainThread.BeginInvokeOnMainThread(async () => await Navigation.PushAsync(new CourseView(linked)));
         }
 
         void toggleActivityIndicator()

@@ -130,9 +130,6 @@ namespace Client.Tests
         }
 
         /// <summary>
-        /// The titles of the course tiles that show.
-        /// </summary>
-        /// <summary>
         /// The CourseView that takes the place of page on top, once there.
         /// </summary>
         public CourseView Replaced(CourseView page) =>
@@ -142,6 +139,9 @@ namespace Client.Tests
 
         public int Depth() => On(() => Phone.Navigation.Navigation.NavigationStack.Count);
 
+        /// <summary>
+        /// The titles of the course tiles that show.
+        /// </summary>
         public string[] Tiles(CourseView page) =>
             On(() => All<CourseBox>(page).Where(box => box.IsVisible).Select(box => Named<Label>(box, "titleLabel").Text).ToArray());
 
