@@ -24,11 +24,13 @@ namespace Client.Views
         {
             toggleActivityIndicator();
             string market = Preferences.Get("market", null);
-            // Online, the market's courses are fetched again; offline, the stored ones are shown.
+            // Online, the market's courses are fetched again; offline or when that fails, the stored ones are shown.
             if (await RestService.isOnline())
             {
-                RealmService.clearMarket(market);
-                RealmService.setMarket(await RestService.GetCourses(new GetCoursesRequest(Utility.getPlatform(), market)));
+                Market courses = await RestService.GetCourses(new GetCoursesRequest(Utility.getPlatform(), market));
+                if (courses != null)
+                    RealmService.clearMarket(market);
+                RealmService.setMarket(courses);
             }
 
             foreach (Model.Range item in RealmService.getRanges(market))

@@ -128,6 +128,9 @@ namespace Client.Views
             picker_cat_level_1.SelectedIndexChanged += Picker_cat_level_1_SelectedIndexChanged;
             picker_cat_level_2.IsVisible = false;
             picker_cat_level_3.IsVisible = false;
+            // A single category selected directly is filtered on, and its subcategories shown, at once.
+            if (categories_1_level[0].id != "-1")
+                Picker_cat_level_1_SelectedIndexChanged(picker_cat_level_1, EventArgs.Empty);
         }
 
         /// <summary>
@@ -151,8 +154,7 @@ namespace Client.Views
             categories_2_level.Clear();
             if (picker_cat_level_2.ItemsSource != null)
             {
-                // Clears the list that was last given to the picker, which is the same object as
-                // categories_2_level or categories_3_level.
+                // Clears the copy of categories_2_level that was last given to the picker.
                 picker_cat_level_2.ItemsSource.Clear();
             }
             picker_cat_level_2.IsVisible = false;
@@ -193,9 +195,10 @@ namespace Client.Views
                         categories_2_level.RemoveAt(0);
                     }
 
-                    picker_cat_level_2.ItemsSource = categories_2_level;
-                    // This runs on every level-1 change, so one more handler is subscribed each
-                    // time and a single level-2 change then runs the handler several times.
+                    // A new list makes the picker show the new items; the handler is detached
+                    // meanwhile, since the picker's reset clears its selection.
+                    picker_cat_level_2.SelectedIndexChanged -= Picker_cat_level_2_SelectedIndexChanged;
+                    picker_cat_level_2.ItemsSource = categories_2_level.ToList();
                     picker_cat_level_2.SelectedIndexChanged += Picker_cat_level_2_SelectedIndexChanged;
                     picker_cat_level_2.IsVisible = true;
                     // Setting the index after the handler is attached fires it once, which sets up
@@ -253,10 +256,10 @@ namespace Client.Views
                         categories_3_level.RemoveAt(0);
                     }
 
-                    picker_cat_level_3.ItemsSource = categories_3_level;
+                    // A new list and a detached handler, as for level 2.
+                    picker_cat_level_3.SelectedIndexChanged -= Picker_cat_level_3_SelectedIndexChanged;
+                    picker_cat_level_3.ItemsSource = categories_3_level.ToList();
                     picker_cat_level_3.IsVisible = true;
-                    // Attached again on every level-2 change, so handlers build up the same way as
-                    // for level 2.
                     picker_cat_level_3.SelectedIndexChanged += Picker_cat_level_3_SelectedIndexChanged;
                     picker_cat_level_3.SelectedIndex = 0;
 
@@ -461,10 +464,12 @@ namespace Client.Views
 
             if (await RestService.isOnline())
             {
-                // The stored data for the market is cleared only when the server can be reached;
-                // offline, the range is rebuilt from what is already stored.
-                RealmService.clearMarket(Preferences.Get("market", null));
-                RealmService.setMarket(await RestService.GetCourses(new Model.Requests.GetCoursesRequest(Utility.getPlatform(), Preferences.Get("market", null))));
+                // The stored data for the market is cleared only when the server sends the courses;
+                // offline or when that fails, the range is rebuilt from what is already stored.
+                Market market = await RestService.GetCourses(new Model.Requests.GetCoursesRequest(Utility.getPlatform(), Preferences.Get("market", null)));
+                if (market != null)
+                    RealmService.clearMarket(Preferences.Get("market", null));
+                RealmService.setMarket(market);
             }
 
             Model.Range range_ = RealmService.getRange(range.code);

@@ -50,6 +50,12 @@ namespace Client.Tests
                 Assert.Equal(new[] { "Euro 6" }, Items(session, page, "picker_cat_level_3"));
                 Assert.Equal(new[] { "Euro 6 manual" }, session.Tiles(page));
 
+                // Another root's subcategories take the place of the first one's.
+                session.On(() => Session.Named<Picker>(page, "picker_cat_level_1").SelectedIndex = 1);
+                Assert.Equal(new[] { "Road" }, Items(session, page, "picker_cat_level_2"));
+                Assert.False(session.On(() => Session.Named<Picker>(page, "picker_cat_level_3").IsVisible));
+                Assert.Equal(new[] { "Road safety" }, session.Tiles(page));
+
                 session.On(() => Session.All<Button>(page).Single(b => b.Text == "ALL").SendClicked());
                 Assert.Equal(4, session.Tiles(page).Length);
                 Assert.Equal(0, session.On(() => Session.Named<Picker>(page, "picker_cat_level_1").SelectedIndex));
@@ -66,6 +72,8 @@ namespace Client.Tests
                 CourseView page = session.OpenRange("Buses");
                 Assert.Equal(new[] { "Safety" },
                     session.Until(() => Session.Named<Picker>(page, "picker_cat_level_1").Items.ToArray(), items => items.Length > 0));
+                // The single root is chosen at once, so its subcategories show.
+                Assert.Equal(new[] { "Doors" }, Items(session, page, "picker_cat_level_2"));
 
                 session.StopServer();
                 session.Back();
@@ -105,6 +113,14 @@ namespace Client.Tests
                 CourseView rebuilt = session.Replaced(page);
                 Assert.Equal("Road safety 2", session.Tiles(rebuilt)[0]);
                 Assert.Equal(depth, session.Depth());
+
+                // The server is reached but fails the courses: the stored ones stay, here and on the business lines.
+                File.WriteAllText(data, File.ReadAllText(data).Replace("\"code\": \"IT\"", "\"code\": \"XX\""));
+                session.Tap(session.Panel(rebuilt), "imgRefresh");
+                CourseView failed = session.Replaced(rebuilt);
+                Assert.Equal("Road safety 2", session.Tiles(failed)[0]);
+                session.Tap(session.Panel(failed), "imgBusiness");
+                rebuilt = session.OpenRange("Trucks");
 
                 session.StopServer();
                 session.Tap(session.Panel(rebuilt), "imgRefresh");
