@@ -1,8 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Client.Services;
 using Client.Views;
 using ICSharpCode.SharpZipLib.Zip;
@@ -205,6 +209,27 @@ namespace Client.Tests
                 Tap(session, engine);
                 Assert.Equal("download", Icon(session, engine, "imgBtnDld"));
                 Assert.False(Directory.Exists(Storage(session, "C1_en")));
+
+                // The connection breaks during the body: the progress stops with the download.
+                TcpListener broken = new TcpListener(IPAddress.Loopback, 0);
+                broken.Start();
+                Task.Run(() =>
+                {
+                    using (TcpClient client = broken.AcceptTcpClient())
+                    {
+                        client.GetStream().Read(new byte[4096], 0, 4096);
+                        byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\n\r\n0123456789");
+                        client.GetStream().Write(answer, 0, answer.Length);
+                    }
+                });
+                RestService.baseUrl = "http://" + broken.LocalEndpoint + "/";
+                Tap(session, engine);
+                Label progress = session.On(() => Session.Named<Label>(engine, "progressDownload"));
+                Thread.Sleep(100);
+                session.On(() => progress.Text = "");
+                Thread.Sleep(100);
+                Assert.Equal("", session.On(() => progress.Text));
+                broken.Stop();
             }
         }
 

@@ -84,7 +84,8 @@ namespace Client.Services
             {
                 Console.WriteLine("Error downlaod file: " + url);
                 // Any failure, including a bad url or network error, returns false; a partial file
-                // may remain at archivePath.
+                // may remain at archivePath, so the progress timer is stopped here.
+                aTimer?.Dispose();
                 return false;
             }
         }
