@@ -55,6 +55,9 @@ namespace Client.Views {
 
 		async void Login()
 		{
+			// One login at a time: a tap during the stored sign-in, or the other way round, is left out.
+			if (activity.IsRunning)
+				return;
 			toggleActivityIndicator();
             String market=null, range=null;
             if (parameters != null && parameters!="")
