@@ -309,13 +309,13 @@ namespace Client.Views
         /// </summary>
         private void searchAllCategoriesIdOfCourseToShow( int level, List<string> catCourses, string cat ) 
         {
-            List<Category> ccc = categories_1_level;
+            List<Category> levelCategories = categories_1_level;
             if (level == 2)
-                ccc = categories_2_level;
+                levelCategories = categories_2_level;
             else if (level == 3)
-                ccc = categories_3_level;
+                levelCategories = categories_3_level;
 
-            foreach (Category c in ccc)
+            foreach (Category c in levelCategories)
             {
                 searchCategoriesIdOfCourseToShow(catCourses, c.id);
             }
@@ -383,13 +383,13 @@ namespace Client.Views
                 panelView.InfoButtonClicked += panel_InfoButtonClicked;
                 _panel.Children.Add(panelView);
 
-                int btnSize = 100;
+                int panelTop = 100;
                 // Sets the panel's top offset per platform so it sits below the header row; UWP
                 // keeps 100.
                 switch (DeviceInfo.Platform.ToString())
                 {
-                    case "Android": btnSize = 50;  break;
-                    case "iOS": btnSize = 50 ; break;
+                    case "Android": panelTop = 50;  break;
+                    case "iOS": panelTop = 50 ; break;
                     case "UWP": break;
                 }
 
@@ -397,7 +397,7 @@ namespace Client.Views
                 (
                     _panel,
                     Constraint.RelativeToParent(p => Wrapper.Width - (PanelShowing ? _panelWidth : 0 )),
-                    Constraint.Constant(btnSize),
+                    Constraint.Constant(panelTop),
                     Constraint.RelativeToParent(p => { if (_panelWidth == -1) _panelWidth = p.Width / 3.0; return _panelWidth; }),
                     Constraint.RelativeToParent(p => p.Height)
                 );
