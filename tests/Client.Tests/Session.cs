@@ -71,7 +71,10 @@ namespace Client.Tests
                 T result = On(value);
                 if (condition(result))
                     return result;
-                Assert.True(DateTime.Now < end, "Timed out; the screen was:\n" + Screen);
+                // The screen is read only on a time-out, and under the lock that the Phone writes it under.
+                if (DateTime.Now >= end)
+                    lock (Screen)
+                        Assert.Fail("Timed out; the screen was:\n" + Screen);
                 Thread.Sleep(50);
             }
         }
