@@ -65,10 +65,10 @@ namespace Client.Views
             // The first 22 characters are skipped before decoding, so the image title must hold a
             // prefix of at least that length followed by valid base64; otherwise Substring or
             // FromBase64String throws and the constructor fails.
-            byte[] imageBase64Data = Convert.FromBase64String((course.image.title.Substring(22)));
+            byte[] imageBase64Data = Convert.FromBase64String(course.image.title.Substring(22));
             Stream stream = new MemoryStream(imageBase64Data);
 
-            imgBtn.Source = (ImageSource.FromStream(() => { return stream; }));
+            imgBtn.Source = ImageSource.FromStream(() => { return stream; });
 
             imgBtnDldSourceUpdate();
 

@@ -555,10 +555,10 @@ namespace Client.Views
 
             foreach (View item in layout.Children)
             {
-                ((CourseBox)item).IsVisible = true;
+                item.IsVisible = true;
             }
 
-            ((CustomScrollView)ContentWrapper.FindByName("scrollViewCourses")).ScrollToAsync(0, 0, true);
+            scrollViewCourses.ScrollToAsync(0, 0, true);
         }
 
         private void OnCategorySelected(int level, string cat)
@@ -590,7 +590,7 @@ namespace Client.Views
                 item.IsVisible = match;
             }
 
-            ((CustomScrollView)ContentWrapper.FindByName("scrollViewCourses")).ScrollToAsync(0, 0, true);
+            scrollViewCourses.ScrollToAsync(0, 0, true);
         }
 
         private async void marketList_ItemSelected(object sender, SelectedItemChangedEventArgs e)
